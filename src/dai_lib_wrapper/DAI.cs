@@ -271,9 +271,9 @@ namespace dai_lib_wrapper
 
         string dir_name(string dir_path, string root_path)
         {
-            // Strips the "root\" prefix to leave only the leaf folder name. The name is unchanged
-            // if the prefix does not match exactly.
-            string dirname = dir_path.Replace(root_path + @"\", @"");
+            // Strips the root and the platform's separator to leave only the leaf folder name. The
+            // name is unchanged if the prefix does not match exactly.
+            string dirname = dir_path.Replace(root_path + Path.DirectorySeparatorChar, @"");
             return dirname;
         }
 
