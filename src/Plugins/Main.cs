@@ -884,10 +884,11 @@ namespace Plugins
                 {
                     // Cleared before the abort, so a second call does not repeat the shutdown.
                     _dai.DAIInited = false;
-                    _processor.Abort();
+                    if (_processor != null)
+                        _processor.Abort();
                     //// Wait for _processor to be dead
                     int i = 0;
-                    while (_processor.IsAlive)
+                    while (_processor != null && _processor.IsAlive)
                     {
                         i++;
                         System.Threading.Thread.Sleep(200);
