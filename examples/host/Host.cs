@@ -35,9 +35,13 @@ namespace Host
             dynamic main = plugin.CreateInstance("Plugins.Main", true);
             main.Configuration = settingsFile != null && File.Exists(settingsFile) ? File.ReadAllText(settingsFile) : "";
 
+            for (int n = 0; n < images.Count; n++)
+                Feed(main, images[n], n, outDir);
+
             if (configure)
             {
-                // Frames keep arriving on the host's frame thread while the dialog is open.
+                // The camera ran before the settings were opened, and its frames keep arriving on
+                // the host's frame thread while the dialog is open.
                 bool configuring = true;
                 Thread feeder = new Thread(() =>
                 {
@@ -50,11 +54,6 @@ namespace Host
                 feeder.Join();
                 if (settingsFile != null)
                     File.WriteAllText(settingsFile, settings);
-            }
-            else
-            {
-                for (int n = 0; n < images.Count; n++)
-                    Feed(main, images[n], n, outDir);
             }
 
             string configuration = main.Configuration;
