@@ -17,7 +17,10 @@ namespace sdai_wrap.Tests
 
         public void Dispose()
         {
+            string folder = Environment.CurrentDirectory;
             Environment.CurrentDirectory = _workingFolder;
+            if (folder != _workingFolder)
+                Directory.Delete(folder, true);
         }
 
         [Fact]

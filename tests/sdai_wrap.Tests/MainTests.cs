@@ -199,6 +199,7 @@ namespace sdai_wrap.Tests
                 Assert.Equal("", Feed(main, Frame(There)));
                 Assert.Single(Directory.GetFiles(folder));
             }
+            Directory.Delete(folder, true);
         }
     }
 }
