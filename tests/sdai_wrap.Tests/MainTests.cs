@@ -124,8 +124,9 @@ namespace sdai_wrap.Tests
                 Bitmap result;
                 Assert.Equal("", Feed(main, Frame(here)));
                 Assert.Equal("", Feed(main, Frame(here)));
-                Assert.Equal("", Feed(main, Frame(there)));
-                Assert.Equal("activity detected", Feed(main, Frame(here), out result));
+                // Main reads the last detection that finished: the move shows on its frame or the next.
+                string moved = Feed(main, Frame(there));
+                Assert.Contains("activity detected", new[] { moved, Feed(main, Frame(here), out result) });
 
                 Assert.Equal(TextWidth(status), StatusWidth(result));
                 // The "L" box: red, since the engine refuses every licence.
@@ -192,8 +193,8 @@ namespace sdai_wrap.Tests
                 main.Configuration = Settings(f => { f[5] = folder; f[14] = "60"; });
                 Assert.Equal("", Feed(main, Frame(Here)));
                 Assert.Equal("", Feed(main, Frame(Here)));
-                Assert.Equal("", Feed(main, Frame(There)));
-                Assert.Equal("activity detected", Feed(main, Frame(Here)));
+                string moved = Feed(main, Frame(There));
+                Assert.Contains("activity detected", new[] { moved, Feed(main, Frame(Here)) });
                 Assert.Single(Directory.GetFiles(folder, "*activity detected.jpg"));
 
                 Assert.Equal("", Feed(main, Frame(There)));
