@@ -146,7 +146,8 @@ namespace dai_lib_wrapper
 
 		public bool DAI_close()
 		{
-			_processor.Abort();
+			if (_processor != null)
+				_processor.Abort();
 			// The native close runs only for a valid session. With a -1 handle the method reports
 			// success.
 			return (m_iNumSession == new IntPtr(-1) ? true : DAI_Close(m_iNumSession));
@@ -234,7 +235,9 @@ namespace dai_lib_wrapper
             StringBuilder nbHoursRecording = new StringBuilder(2048);
 
             // The ini file is reread on every pass, so path or hour changes take effect without a
-            // restart. A pass is skipped while either value is empty.
+            // restart. A pass is skipped while either value is empty or the hours are no whole
+            // number.
+            int hours;
             while (true)
             {
                 Thread.Sleep(1000);
@@ -245,7 +248,7 @@ namespace dai_lib_wrapper
                     continue;
                 }
                 DAI.GetPrivateProfileString("GENERAL", "nbHoursRecording", "", nbHoursRecording, 2048, "./plugins/PlayOnce.exe.ini");
-                if (string.IsNullOrEmpty(nbHoursRecording.ToString()))
+                if (!int.TryParse(nbHoursRecording.ToString(), out hours))
                 {
                     continue;
                 }
@@ -263,7 +266,7 @@ namespace dai_lib_wrapper
                         // The half-second pause between folders spreads the deletion disk load
                         // over time.
                         Thread.Sleep(500);
-                        delete_if_too_old(dir, dir_name(dir, slot), Convert.ToInt32(nbHoursRecording.ToString()));
+                        delete_if_too_old(dir, dir_name(dir, slot), hours);
                     }
                 }
             }
@@ -305,9 +308,13 @@ namespace dai_lib_wrapper
 
         bool delete_if_too_old(string dir_to_delete, string dir, int slot)
         {
-            // The folder name must be an integer count of seconds since 1970. It is read as UTC
-            // and shifted to local time before being compared with the local clock.
-            System.TimeSpan span = (System.DateTime.Now - time_t_to_string(Convert.ToInt32(dir)).ToLocalTime());
+            // The folder name must be an integer count of seconds since 1970, else the folder is
+            // kept. It is read as UTC and shifted to local time before being compared with the
+            // local clock.
+            int seconds;
+            if (!int.TryParse(dir, out seconds))
+                return false;
+            System.TimeSpan span = (System.DateTime.Now - time_t_to_string(seconds).ToLocalTime());
             // Age is whole hours plus minutes as a fraction, with seconds dropped. For example, 1
             // day 2 h 30 min gives 24 + 2 + 0.5 = 26.5, which is deleted when the limit is 24.
             if (span.Days*24 +span.Hours + (double)span.Minutes/60>slot)

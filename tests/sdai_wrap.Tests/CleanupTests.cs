@@ -23,17 +23,25 @@ namespace sdai_wrap.Tests
                 Directory.Delete(folder, true);
         }
 
-        [Fact]
-        public void RecordingsOlderThanTheLimitAreDeletedAndYoungerOnesKept()
+        /// <summary>
+        /// A folder whose name is no count of seconds is kept, and hours that are no whole number
+        /// delete nothing; neither ends the process.
+        /// </summary>
+        [Theory]
+        [InlineData("1", true)]
+        [InlineData("1.5", false)]
+        public void RecordingsOlderThanTheLimitAreDeletedAndYoungerOnesKept(string hours, bool oldDeleted)
         {
-            string records = RecordsFolder();
+            string records = RecordsFolder(hours);
             string old = Recording(records, 2), young = Recording(records, 0);
+            string renamed = Directory.CreateDirectory(Path.Combine(records, "cam1", "renamed")).FullName;
             DAI dai = new DAI();
             bool deleted = WaitUntil(() => !Directory.Exists(old), 5000);
             Thread.Sleep(1000);
             dai.DAI_close();
-            Assert.True(deleted);
+            Assert.Equal(oldDeleted, deleted);
             Assert.True(Directory.Exists(young));
+            Assert.True(Directory.Exists(renamed));
         }
 
         [Theory]

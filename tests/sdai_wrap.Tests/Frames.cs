@@ -84,14 +84,14 @@ namespace sdai_wrap.Tests
 
         /// <summary>
         /// A new working folder holding plugins/PlayOnce.exe.ini, whose recordPath is its records
-        /// folder and nbHoursRecording 1. Returns the records folder.
+        /// folder and nbHoursRecording the given hours. Returns the records folder.
         /// </summary>
-        public static string RecordsFolder()
+        public static string RecordsFolder(string hours = "1")
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(folder, "plugins"));
             string records = Path.Combine(folder, "records");
-            File.WriteAllText(Path.Combine(folder, "plugins", "PlayOnce.exe.ini"), "[GENERAL]\nrecordPath=" + records + "\nnbHoursRecording=1\n");
+            File.WriteAllText(Path.Combine(folder, "plugins", "PlayOnce.exe.ini"), "[GENERAL]\nrecordPath=" + records + "\nnbHoursRecording=" + hours + "\n");
             Environment.CurrentDirectory = folder;
             return records;
         }
