@@ -265,9 +265,11 @@ namespace Plugins
             if (_rulesActive)
             {
                 // Outside every schedule interval the frame is returned untouched and no detection
-                // thread is started. Leaving a no-activity interval also resets its bookkeeping
-                // here.
-                if (!IsInARuleInterval(_list_schedule, ref _activeRuleId))
+                // thread is started. So is the frame that leaves a no-activity interval straight
+                // into an activity interval. Leaving a no-activity interval also resets its
+                // bookkeeping here.
+                if (!IsInARuleInterval(_list_schedule, ref _activeRuleId)
+                    || (_noActivityMode && IsOnActivityMode(_list_schedule, _activeRuleId)))
                 {
                     // a no-activity interval ended without any alarm,
                     // so report the absence of activity

@@ -166,9 +166,10 @@ namespace sdai_wrap.Tests
         }
 
         [Theory]
-        [InlineData(false, "no activity detected")]
-        [InlineData(true, "")]
-        public void ANoActivityRuleReportsWhenItsIntervalEndsWithoutActivity(bool move, string report)
+        [InlineData(false, false, "no activity detected")]
+        [InlineData(true, false, "")]
+        [InlineData(false, true, "no activity detected")]
+        public void ANoActivityRuleReportsWhenItsIntervalEndsWithoutActivity(bool move, bool activityRuleFollows, string report)
         {
             using (Main main = new Main())
             {
@@ -178,9 +179,14 @@ namespace sdai_wrap.Tests
                 Assert.Equal("", Feed(main, Frame(move ? There : Here)));
                 Assert.Equal("", Feed(main, Frame(Here)));
 
-                // The interval ends: no rule holds now any more.
-                main.Configuration = Settings(f => { f[1] = "True"; f[3] = "&00:00,23:59," + Tomorrow; });
+                // The interval ends: no rule holds now any more, or an activity rule follows at once.
+                main.Configuration = Settings(f => { f[1] = "True"; f[3] = "&00:00,23:59," + (activityRuleFollows ? Today + ",OnActivity" : Tomorrow); });
                 Assert.Equal(report, Feed(main, Frame(Here)));
+                if (activityRuleFollows)
+                {
+                    string moved = Feed(main, Frame(There));
+                    Assert.Contains("activity detected", new[] { moved, Feed(main, Frame(Here)) });
+                }
             }
         }
 
