@@ -504,12 +504,17 @@ namespace Plugins
             blackPen.Width = 2;
             
             // The background box is sized to the measured text, so it follows the message length.
-            surface.FillRectangle(new SolidBrush(color_bg), new Rectangle(drawPoint, textSize.ToSize()));
+            SolidBrush bgBrush = new SolidBrush(color_bg);
+            surface.FillRectangle(bgBrush, new Rectangle(drawPoint, textSize.ToSize()));
             
             drawBrush = new SolidBrush(Color.WhiteSmoke);
             
             surface.DrawString(message, drawFont, drawBrush, drawPoint);
              surface.Dispose();
+            drawFont.Dispose();
+            bgBrush.Dispose();
+            drawBrush.Dispose();
+            blackPen.Dispose();
         }
 
         /// <summary>
