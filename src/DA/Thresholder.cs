@@ -335,9 +335,10 @@ namespace DA
                 if (!_bPolygonIsSet)
                 {
                     _bPolygonIsSet = true;
-                    // This throws if no frame has been set yet, because CreateMask reads the size
-                    // of img when the mask does not exist.
-                    CreateMask(this._lastFrame, this._polygon.ToArray());
+                    // With no frame yet, the first frame's DrawMaskContour or ApplyMask builds the
+                    // mask from the polygon.
+                    if (this._lastFrame != null)
+                        CreateMask(this._lastFrame, this._polygon.ToArray());
                 }
                 else
                 {
@@ -502,8 +503,6 @@ namespace DA
                     {
                         // The cursor point is appended temporarily so an open polygon previews its
                         // next edge. It is removed afterwards so the stored shape is unchanged.
-                        // Remove deletes the first equal point, which could be a real vertex that
-                        // matches the cursor.
                         if (_bPolygonIsSet == false)
                             _polygon.Add(_current);
 
@@ -515,7 +514,7 @@ namespace DA
                         g.DrawPolygon(cyanPen, _polygon.ToArray());
 
                         if (_bPolygonIsSet == false)
-                            _polygon.Remove(_current);
+                            _polygon.RemoveAt(_polygon.Count - 1);
                     }
 
                     if (_fencesList.Count > 0)
@@ -528,7 +527,7 @@ namespace DA
                             if (i % 2 == 0)
                                 g.DrawLine(bluePen, _fencesList[i], _fencesList[i + 1]);
                         }
-                        _fencesList.Remove(_current);
+                        _fencesList.RemoveAt(_fencesList.Count - 1);
                     }
 
                     Point point1 = new Point();
@@ -557,7 +556,7 @@ namespace DA
                                 g.DrawLine(redPen, point2, _markersList[i + 1]);
                             }
                         }
-                        _markersList.Remove(_current);
+                        _markersList.RemoveAt(_markersList.Count - 1);
                     }
                 }
             }
@@ -566,6 +565,8 @@ namespace DA
             {
                 blueBrush.Dispose();
                 cyanPen.Dispose();
+                bluePen.Dispose();
+                redPen.Dispose();
             }
 
             Monitor.Exit(this);
@@ -690,6 +691,7 @@ namespace DA
                    }
                    g.DrawPolygon(bluePen, list.ToArray());
                    g.Dispose();
+                   bluePen.Dispose();
                }
            }
 
@@ -716,6 +718,7 @@ namespace DA
                        }
                    }
                    g.Dispose();
+                   bluePen.Dispose();
                }
            }
 
@@ -792,16 +795,17 @@ namespace DA
                    {
                        if (i % 2 == 0)
                        {
-                           // A marker pair is drawn as a rectangle anchored at the first point
-                           // with an absolute width and height. This is only correct when the
-                           // first click is the top-left corner.
+                           // A marker pair is drawn as a rectangle anchored at its top-left
+                           // corner with an absolute width and height, whichever corner was
+                           // clicked first.
                            int scaledWidth = Math.Abs((int)(_markersList[i].X * scaleX) - (int)(_markersList[i + 1].X * scaleX));
                            int scaledHeight = Math.Abs((int)(_markersList[i].Y * scaleY) - (int)(_markersList[i + 1].Y * scaleY));
-                           Point scaledLocation = new Point((int)(_markersList[i].X * scaleX), (int)(_markersList[i].Y * scaleY));
+                           Point scaledLocation = new Point((int)(Math.Min(_markersList[i].X, _markersList[i + 1].X) * scaleX), (int)(Math.Min(_markersList[i].Y, _markersList[i + 1].Y) * scaleY));
                            g.DrawRectangle(bluePen, new Rectangle(scaledLocation, new Size(scaledWidth, scaledHeight)));
                        }
                    }
                    g.Dispose();
+                   bluePen.Dispose();
                }
            }
            
@@ -810,6 +814,7 @@ namespace DA
            {
                _bDrawMarker = false;
                _markersList.Clear();
+               _bMarkersAreSet = false;
            }
 
            /// <summary>
@@ -830,7 +835,8 @@ namespace DA
                Point positions = new Point(x, y);
 
                SizeF sizes = g.MeasureString(message, font);
-               g.FillRectangle(new SolidBrush(color_bg), new Rectangle(positions, sizes.ToSize()));
+               SolidBrush bgBrush = new SolidBrush(color_bg);
+               g.FillRectangle(bgBrush, new Rectangle(positions, sizes.ToSize()));
  
                Pen pen = new Pen(color_text);
                pen.Width = 2;
@@ -839,6 +845,10 @@ namespace DA
                g.DrawString(message, font, brush, positions);
 
                g.Dispose();
+               font.Dispose();
+               bgBrush.Dispose();
+               pen.Dispose();
+               brush.Dispose();
            }
 
            #endregion // MASK PROCESSING

@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
 using DA;
 using Xunit;
 using static sdai_wrap.Tests.Frames;
@@ -13,6 +15,13 @@ namespace sdai_wrap.Tests
         static Thresholder Panel()
         {
             return new Thresholder { Size = new Size(200, 100) };
+        }
+
+        /// <summary>A mouse event at panel point (x, y), as the panel gets it from the window.</summary>
+        static void Mouse(Thresholder panel, string handler, int x, int y)
+        {
+            typeof(Thresholder).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(panel, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
         }
 
         [Fact]
@@ -35,7 +44,23 @@ namespace sdai_wrap.Tests
         }
 
         [Fact]
-        public void FencesInThousandthsAreDrawnScaledOntoTheFrame()
+        public void APolygonDrawnBeforeAnyFrameIsClosedByADoubleClickAndMasksTheFirstFrame()
+        {
+            Thresholder panel = Panel();
+            panel.DrawMask = true;
+            Mouse(panel, "OnMouseUp", 0, 0);
+            Mouse(panel, "OnMouseUp", 100, 0);
+            Mouse(panel, "OnMouseUp", 100, 100);
+            Mouse(panel, "OnMouseDoubleClick", 0, 100);
+            Assert.Equal("0,0;100,0;100,100;", panel.Polygon);
+            Bitmap frame = Frame();
+            panel.ApplyMask(frame);
+            Assert.Equal(Color.Black.ToArgb(), frame.GetPixel(140, 40).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), frame.GetPixel(20, 200).ToArgb());
+        }
+
+        [Fact]
+        public void FencesAndMarkersInThousandthsAreDrawnScaledOntoTheFrame()
         {
             Thresholder panel = Panel();
             panel.FencesList = "250,500;750,500;";
@@ -45,6 +70,26 @@ namespace sdai_wrap.Tests
             Assert.NotEqual(Color.Black.ToArgb(), frame.GetPixel(160, 120).ToArgb());
             Assert.Equal(Color.Black.ToArgb(), frame.GetPixel(40, 120).ToArgb());
             Assert.Equal(Color.Black.ToArgb(), frame.GetPixel(160, 60).ToArgb());
+
+            // The bottom-right corner clicked first: the rectangle still lies between the corners.
+            panel.MarkersList = "750,750;250,250;";
+            frame = Frame();
+            panel.DrawMarkers(ref frame);
+            Assert.NotEqual(Color.Black.ToArgb(), frame.GetPixel(80, 120).ToArgb());
+            Assert.NotEqual(Color.Black.ToArgb(), frame.GetPixel(160, 60).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), frame.GetPixel(160, 120).ToArgb());
+        }
+
+        [Fact]
+        public void PaintingWithTheCursorOnAFenceEndKeepsTheFencesPaired()
+        {
+            Thresholder panel = Panel();
+            panel.FencesList = "250,500;750,500;250,800;750,800;";
+            panel.LastFrame = Frame();
+            panel.DrawFence = true;
+            Mouse(panel, "OnMouseMove", 150, 50);
+            panel.DrawToBitmap(new Bitmap(200, 100), new Rectangle(0, 0, 200, 100));
+            Assert.Equal("250,500;750,500;250,800;750,800;", panel.FencesList);
         }
 
         [Fact]
