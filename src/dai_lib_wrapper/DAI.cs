@@ -130,15 +130,15 @@ namespace dai_lib_wrapper
                 m_bIsLicenseSet = isLicenseSet;
                 m_iProcessType = (int)ProcessType.PLAYONCE;
 
-                _processor = new Thread(new ParameterizedThreadStart(DeleteOldFiles));
+                _cleanupThread = new Thread(new ParameterizedThreadStart(DeleteOldFiles));
 
-                _processor.Name = "DeleteOldFiles";
+                _cleanupThread.Name = "DeleteOldFiles";
 
                 // As a background thread it does not keep the process alive after the foreground
                 // threads end.
-                _processor.IsBackground = true;
+                _cleanupThread.IsBackground = true;
 
-                _processor.Start();
+                _cleanupThread.Start();
 
                 DAIInited = true;
             }
@@ -146,8 +146,8 @@ namespace dai_lib_wrapper
 
 		public bool DAI_close()
 		{
-			if (_processor != null)
-				_processor.Abort();
+			if (_cleanupThread != null)
+				_cleanupThread.Abort();
 			// The native close runs only for a valid session. With a -1 handle the method reports
 			// success.
 			return (m_iNumSession == new IntPtr(-1) ? true : DAI_Close(m_iNumSession));
@@ -227,7 +227,7 @@ namespace dai_lib_wrapper
 
         #region Slot cleaning
 
-        private Thread _processor;
+        private Thread _cleanupThread;
 
         public void DeleteOldFiles(object o)
         {
@@ -297,7 +297,7 @@ namespace dai_lib_wrapper
             }
         }
 
-        System.DateTime time_t_to_string(int time_t)
+        System.DateTime time_t_to_datetime(int time_t)
         {
             // The result has an unspecified Kind, so ToLocalTime treats it as UTC. For example,
             // 3600 gives 01:00 on 1 January 1970.
@@ -306,7 +306,7 @@ namespace dai_lib_wrapper
             return dtDateTime;
         }
 
-        bool delete_if_too_old(string dir_to_delete, string dir, int slot)
+        bool delete_if_too_old(string dir_to_delete, string dir, int maxHours)
         {
             // The folder name must be an integer count of seconds since 1970, else the folder is
             // kept. It is read as UTC and shifted to local time before being compared with the
@@ -314,10 +314,10 @@ namespace dai_lib_wrapper
             int seconds;
             if (!int.TryParse(dir, out seconds))
                 return false;
-            System.TimeSpan span = (System.DateTime.Now - time_t_to_string(seconds).ToLocalTime());
+            System.TimeSpan span = (System.DateTime.Now - time_t_to_datetime(seconds).ToLocalTime());
             // Age is whole hours plus minutes as a fraction, with seconds dropped. For example, 1
             // day 2 h 30 min gives 24 + 2 + 0.5 = 26.5, which is deleted when the limit is 24.
-            if (span.Days*24 +span.Hours + (double)span.Minutes/60>slot)
+            if (span.Days*24 +span.Hours + (double)span.Minutes/60>maxHours)
             {
                 try
                 {
@@ -338,7 +338,7 @@ namespace dai_lib_wrapper
         /// </summary>
         bool delete_if_too_few_elements(string rootpath, string dir, int minelements)
         {
-            System.TimeSpan span = (System.DateTime.Now - time_t_to_string(Convert.ToInt32(dir)));
+            System.TimeSpan span = (System.DateTime.Now - time_t_to_datetime(Convert.ToInt32(dir)));
             if (span.TotalSeconds>30)
             {
                 try
