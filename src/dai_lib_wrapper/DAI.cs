@@ -276,8 +276,7 @@ namespace dai_lib_wrapper
         {
             // Strips the root and the platform's separator to leave only the leaf folder name. The
             // name is unchanged if the prefix does not match exactly.
-            string dirname = dir_path.Replace(root_path + Path.DirectorySeparatorChar, @"");
-            return dirname;
+            return dir_path.Replace(root_path + Path.DirectorySeparatorChar, @"");
         }
 
         /// <summary>
@@ -301,9 +300,7 @@ namespace dai_lib_wrapper
         {
             // The result has an unspecified Kind, so ToLocalTime treats it as UTC. For example,
             // 3600 gives 01:00 on 1 January 1970.
-            System.DateTime dtDateTime = new DateTime(1970, 1, 1);
-            dtDateTime = dtDateTime.AddSeconds(time_t );
-            return dtDateTime;
+            return new DateTime(1970, 1, 1).AddSeconds(time_t);
         }
 
         bool delete_if_too_old(string dir_to_delete, string dir, int maxHours)
