@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using System.Drawing.Imaging;
 using System.IO;
 using license;
-using System.Security.Cryptography.X509Certificates;
 
 namespace dai_lib_wrapper
 {
