@@ -153,9 +153,9 @@ namespace Plugins
             // Fences come as "x,y" points separated by ';'. An entry that does not split into
             // exactly two parts is skipped without counting, including the single empty entry of
             // an empty string. Convert.ToInt32 throws on a non-numeric coordinate.
-            string[] fences1 = _fences.Split(';');
+            string[] fencePoints = _fences.Split(';');
             int i = 0;
-            foreach (string pt in fences1)
+            foreach (string pt in fencePoints)
             {
                 string[] coord = pt.Split(',');
                 if (coord.Length == 2)
@@ -214,9 +214,9 @@ namespace Plugins
 
             // Same "x,y;x,y" format as the fences; only the first four points are stored and no
             // count is passed.
-            string[] mks = _calibMarkers.Split(';');
+            string[] markerPoints = _calibMarkers.Split(';');
             i = 0;
-            foreach (string pt in mks)
+            foreach (string pt in markerPoints)
             {
                 string[] coord = pt.Split(',');
                 if (coord.Length == 2)
@@ -330,10 +330,10 @@ namespace Plugins
                 {
                     // The snapshot is the dialog's last processed frame, not the incoming one.
                     // With no such frame the alert is dropped, but the flag is still cleared.
-                    Bitmap _bitmap = _da.GetProcessedFrame();
-                    if (_bitmap != null)
+                    Bitmap snapshot = _da.GetProcessedFrame();
+                    if (snapshot != null)
                     {
-                        _da.SendAlert(Alert, "", "", _bitmap);
+                        _da.SendAlert(Alert, "", "", snapshot);
                     }
                     _options.antirebond = 0;
                 }
