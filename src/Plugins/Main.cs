@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Drawing;
 using System.Threading;
 
@@ -293,8 +292,7 @@ namespace Plugins
             // the process alive until it returns.
             if (_processor == null || !_processor.IsAlive)
             {
-                ParameterizedThreadStart ts = DoDetection;
-                _processor = new Thread(ts);
+                _processor = new Thread(DoDetection);
                 _processor.Name = "Activity Detection";
                 _processor.IsBackground = false;
                 _processor.Start(frame.Clone());
@@ -410,7 +408,7 @@ namespace Plugins
                 DateTime date = DateTime.Now;
 
                 // on recupere la premiere regle actives
-                for (int i = 1; i < (rules.Count()); ++i)
+                for (int i = 1; i < rules.Length; ++i)
                 {
                     //On separe les termes de la regle avec le symbole ,
                     string[] rule = rules[i].Split(',');
@@ -500,9 +498,6 @@ namespace Plugins
             SizeF textSize = surface.MeasureString(message, drawFont);
             SolidBrush drawBrush; 
             
-            Pen blackPen = new Pen(color_text);
-            blackPen.Width = 2;
-            
             // The background box is sized to the measured text, so it follows the message length.
             SolidBrush bgBrush = new SolidBrush(color_bg);
             surface.FillRectangle(bgBrush, new Rectangle(drawPoint, textSize.ToSize()));
@@ -514,7 +509,6 @@ namespace Plugins
             drawFont.Dispose();
             bgBrush.Dispose();
             drawBrush.Dispose();
-            blackPen.Dispose();
         }
 
         /// <summary>
@@ -537,9 +531,6 @@ namespace Plugins
             SizeF textSize = surface.MeasureString(message, drawFont);
             SolidBrush drawBrush;
 
-            Pen blackPen = new Pen(Color.Red);
-            blackPen.Width = 2;
-            
             if (alert == "activity detected")
             {
                 surface.FillRectangle(new SolidBrush(Color.FromArgb(alpha,255, 100, 100)), new Rectangle(drawPoint, textSize.ToSize()));   
