@@ -281,17 +281,17 @@ namespace DA
 
            private Bitmap m_mask;
            private BitmapData bmData_img;
-           private BitmapData bmData_RawRecords;
+           private BitmapData bmData_mask;
 
            #endregion //  ==============================================     Mask Process
 
 
         #region     ==================================================     Algo Objects
-        #region          -----------------     RawRecords
+        #region          -----------------     Mask
 
            public float m_maskPixRate;
 
-           #endregion       -----------------     RawRecords
+           #endregion       -----------------     Mask
         #endregion  //  ==============================================     Algo Objects
 
         private System.ComponentModel.IContainer components;
@@ -679,8 +679,8 @@ namespace DA
 
                    Graphics g = System.Drawing.Graphics.FromImage(frame);
                    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                   Pen bluePen = new Pen(Color.DarkGray);
-                   bluePen.Width = 2;
+                   Pen grayPen = new Pen(Color.DarkGray);
+                   grayPen.Width = 2;
 
                    List<Point> list = new List<Point>();
 
@@ -689,9 +689,9 @@ namespace DA
                    {
                        list.Add(new Point((int)(p.X * scaleX), (int)(p.Y * scaleY)));
                    }
-                   g.DrawPolygon(bluePen, list.ToArray());
+                   g.DrawPolygon(grayPen, list.ToArray());
                    g.Dispose();
-                   bluePen.Dispose();
+                   grayPen.Dispose();
                }
            }
 
@@ -727,7 +727,7 @@ namespace DA
            /// the same size and pixel format, because the mask's bytes are walked in step with the
            /// image.
            /// </summary>
-           public unsafe void ProcessFilter(Bitmap image, Bitmap RawRecords)
+           public unsafe void ProcessFilter(Bitmap image, Bitmap mask)
            {
                PixelFormat pixelFormat = image.PixelFormat;
                int width = image.Width;
@@ -747,12 +747,12 @@ namespace DA
                        new Rectangle(0, 0, image.Width, image.Height),
                        ImageLockMode.ReadWrite, image.PixelFormat);
 
-                   bmData_RawRecords = RawRecords.LockBits(
-                       new Rectangle(0, 0, RawRecords.Width, RawRecords.Height),
-                       ImageLockMode.ReadWrite, RawRecords.PixelFormat);
+                   bmData_mask = mask.LockBits(
+                       new Rectangle(0, 0, mask.Width, mask.Height),
+                       ImageLockMode.ReadWrite, mask.PixelFormat);
 
                    byte* ptr = (byte*)bmData_img.Scan0;
-                   byte* ptr2 = (byte*)bmData_RawRecords.Scan0;
+                   byte* ptr2 = (byte*)bmData_mask.Scan0;
 
                    //Apply mask filter
                    for (int y = 0; y < height; y++)
@@ -774,7 +774,7 @@ namespace DA
 
                    // Unlock display bitmap
                    image.UnlockBits(bmData_img);
-                   RawRecords.UnlockBits(bmData_RawRecords);
+                   mask.UnlockBits(bmData_mask);
                }
            }
 
