@@ -58,14 +58,11 @@ namespace DA
                 get
                 {
                     // get resulting polygon
-                    double scaleX = 1;
-                    double scaleY = 1;
-
                     string region = "";
 
                     foreach (Point p in _polygon)
                     {
-                        region = region + (int)(p.X * scaleX) + "," + (int)(p.Y * scaleY) + ";";
+                        region = region + p.X + "," + p.Y + ";";
                     }
 
                     return region;
@@ -80,16 +77,13 @@ namespace DA
                     {
                         _polygon.Clear();
 
-                        double scaleX = 1;
-                        double scaleY = 1;
-
                         string[] regions = value.Split(';');
                         foreach (string r in regions)
                         {
                             string[] pos = r.Split(',');
                             if (pos.Length == 2)
                             {
-                                Point p = new Point((int)(Convert.ToInt32(pos[0]) * scaleX), (int)(Convert.ToInt32(pos[1]) * scaleY));
+                                Point p = new Point(Convert.ToInt32(pos[0]), Convert.ToInt32(pos[1]));
                                 _polygon.Add(p);
 
                                 // The polygon is marked as set only if at least one pair parsed. A
@@ -104,11 +98,10 @@ namespace DA
                         // An empty or null value falls back to a rectangle that covers the whole
                         // panel at its current size, marked as set.
                         _polygon.Clear();
-                        int offset = 0;
-                        _polygon.Add(new Point(offset, offset));
-                        _polygon.Add(new Point(this.Width - offset, offset));
-                        _polygon.Add(new Point(this.Width - offset, this.Height - offset));
-                        _polygon.Add(new Point(offset, this.Height - offset));
+                        _polygon.Add(new Point(0, 0));
+                        _polygon.Add(new Point(this.Width, 0));
+                        _polygon.Add(new Point(this.Width, this.Height));
+                        _polygon.Add(new Point(0, this.Height));
                         _bPolygonIsSet = true;
                     }
                 }
@@ -838,16 +831,12 @@ namespace DA
                SolidBrush bgBrush = new SolidBrush(color_bg);
                g.FillRectangle(bgBrush, new Rectangle(positions, sizes.ToSize()));
  
-               Pen pen = new Pen(color_text);
-               pen.Width = 2;
-               
                SolidBrush brush = new SolidBrush(color_text);
                g.DrawString(message, font, brush, positions);
 
                g.Dispose();
                font.Dispose();
                bgBrush.Dispose();
-               pen.Dispose();
                brush.Dispose();
            }
 
