@@ -14,4 +14,6 @@ dotnet build examples/host/host.csproj
 dotnet build tests/sdai_wrap.Tests/sdai_wrap.Tests.csproj
 
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-xvfb-run -a mono "$runner" tests/sdai_wrap.Tests/bin/Debug/net48/sdai_wrap.Tests.dll -noshadow
+# -noreset: Xvfb otherwise resets when its last client leaves, and a connection made while it
+# resets is refused now and then, which fails every test that opens a form.
+xvfb-run -a -s "-noreset -screen 0 1280x1024x24" mono "$runner" tests/sdai_wrap.Tests/bin/Debug/net48/sdai_wrap.Tests.dll -noshadow
